@@ -90,8 +90,9 @@ public static class SqlServerStub
         {
             using (var command = Database.CreateCommand())
             {
-                command.CommandText = Encoding.Unicode.GetString(message[headers..]);
-                if (done == 0xFF)
+                if (done == 0xFD)
+                    command.CommandText = Encoding.Unicode.GetString(message[headers..]);
+                else
                 {
                     var reader = new BinaryReader(new MemoryStream(message[(headers + 6)..]), Encoding.Unicode);
                     var parameters = new List<SqliteParameter>();
